@@ -100,12 +100,10 @@ namespace VSEncoder
                 // Each matched path is joined to the project folder with a backslash, e.g. folder
                 // C:\P and match Src\A.cs give C:\P\Src\A.cs.
                 filesToEncode.AddRange(matchCollection.Cast<Match>().Select(file => string.Format(@"{0}\{1}", projectRootFolder, file.Value)));
-                // This loop runs over the whole accumulated list, so files collected for earlier
-                // projects are encoded again on every later pass.
-                foreach (string file in filesToEncode)
-                {
-                    EncodeFile(file);
-                }
+            }
+            foreach (string file in filesToEncode)
+            {
+                EncodeFile(file);
             }
         }
         private string GetSupportedFilePathPattern(string projectRootFolder)
@@ -126,9 +124,9 @@ namespace VSEncoder
             bool isEncoded = false;
             if (File.Exists(filePath))
             {
-                // The shared builder has to be empty on entry; it is cleared only after a
-                // successful write, so an exception while writing would leave stale text that the
-                // next file would receive.
+                // The shared builder is emptied on entry, so text left by a failed write never
+                // reaches the next file.
+                _fileContent.Clear();
                 _fileContent.Append(File.ReadAllText(filePath));
                 // UTF8Encoding(false) writes UTF-8 with no byte-order mark, and append = false
                 // truncates the file. The text is read in full before the file is reopened,
