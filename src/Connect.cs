@@ -88,7 +88,7 @@ namespace VSEncoder
         private void ProcessSolution()
         {
             var filesToEncode = new List<string>();
-            foreach (Project project in _applicationObject.Solution.Projects)
+            foreach (Project project in GetProjects(_applicationObject.Solution.Projects))
             {
                 if (string.IsNullOrEmpty(project.FileName)) continue;
                 string projectRootFolder = Path.GetDirectoryName(project.FileName);
@@ -104,6 +104,23 @@ namespace VSEncoder
             foreach (string file in filesToEncode)
             {
                 EncodeFile(file);
+            }
+        }
+        /// <summary>
+        /// Yields the given projects and, through the items of solution folders (projects with no
+        /// file), the projects nested in them.
+        /// </summary>
+        private static IEnumerable<Project> GetProjects(System.Collections.IEnumerable projects)
+        {
+            foreach (Project project in projects)
+            {
+                yield return project;
+                if (!string.IsNullOrEmpty(project.FileName) || project.ProjectItems == null) continue;
+                foreach (ProjectItem item in project.ProjectItems)
+                {
+                    if (item.SubProject == null) continue;
+                    foreach (Project subProject in GetProjects(new[] { item.SubProject })) yield return subProject;
+                }
             }
         }
         private string GetSupportedFilePathPattern(string projectRootFolder)
@@ -206,7 +223,7 @@ namespace VSEncoder
                     FilePath = Path.GetDirectoryName(_applicationObject.Solution.FileName)
                 };
             _projects.Clear();
-            foreach (Project project in _applicationObject.Solution.Projects)
+            foreach (Project project in GetProjects(_applicationObject.Solution.Projects))
             {
                 // Projects without a file, such as solution folders or miscellaneous items, are
                 // left out.

@@ -65,6 +65,9 @@ namespace VSEncoder
             }
             _globalConfigLocation = globalConfigLocation;
             _solutionConfigLocation = solutionConfigLocation;
+            // Drops the location that GetExtensions or an earlier session left, so no config is
+            // selected when the dialog opens.
+            CurrentConfigLocation = string.Empty;
             Projects.Clear();
             projects.ForEach(Projects.Add);
             Init();
@@ -112,7 +115,7 @@ namespace VSEncoder
             // When the file is missing, the list stays empty, so the lookup falls through to the
             // next location.
             if (!File.Exists(ConfigFullPath)) return;
-            using (Stream reader = new FileStream(ConfigFullPath, FileMode.Open))
+            using (Stream reader = new FileStream(ConfigFullPath, FileMode.Open, FileAccess.Read))
             {
                 var serializer = new XmlSerializer(typeof(Configuration));
                 List<string> exts = ((Configuration)serializer.Deserialize(reader)).Extensions;
@@ -124,8 +127,8 @@ namespace VSEncoder
         {
             try
             {
-                // FileMode.Create overwrites the whole file; any failure returns false and keeps
-                // the unsaved flag set.
+                // FileMode.Create overwrites the whole file; any failure is shown, returns false
+                // and keeps the unsaved flag set.
                 using (var fs = new FileStream(ConfigFullPath, FileMode.Create))
                 using (var writer = new StreamWriter(fs, new UTF8Encoding()))
                 {
@@ -136,8 +139,9 @@ namespace VSEncoder
                 NeedToSave(false);
                 return true;
             }
-            catch
+            catch (Exception e)
             {
+                MessageBox.Show(e.Message);
                 return false;
             }
         }
