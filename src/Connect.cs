@@ -129,8 +129,7 @@ namespace VSEncoder
             // user's Personal folder. The first location with a non-empty list wins.
             List<string> extensions = _options.GetExtensions(new[] { projectRootFolder, _solution.FilePath, _globalConfigLocation });
             string supportedFileExtensions = string.Join(EXTENSIONS_SEPARATOR, extensions.ToArray());
-            string supportedFilePathPattern = string.Format(SUPPORTED_FILE_PATH_PATTERN, supportedFileExtensions);
-            return supportedFilePathPattern;
+            return string.Format(SUPPORTED_FILE_PATH_PATTERN, supportedFileExtensions);
         }
         /// <summary>
         /// Returns false and does nothing when the path does not exist, so stale project entries

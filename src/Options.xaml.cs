@@ -118,9 +118,8 @@ namespace VSEncoder
             using (Stream reader = new FileStream(ConfigFullPath, FileMode.Open, FileAccess.Read))
             {
                 var serializer = new XmlSerializer(typeof(Configuration));
-                List<string> exts = ((Configuration)serializer.Deserialize(reader)).Extensions;
                 Extensions.Clear();
-                exts.ForEach(Extensions.Add);
+                ((Configuration)serializer.Deserialize(reader)).Extensions.ForEach(Extensions.Add);
             }
         }
         private bool SaveConfig()
